@@ -1,0 +1,11 @@
+namespace MasterOpc.Processing
+{
+	public class DriverElementCollection : System.Collections.ReadOnlyCollectionBase, AlvaVio.MasterOpc.Common.IDriverElementCollection
+	{
+		public DriverElementCollection(System.Collections.ICollection c) 
+		{
+			// The elements are copied once; later changes to the source collection are not seen.
+			InnerList.AddRange(c);
+		}
+	}
+}

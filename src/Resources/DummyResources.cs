@@ -1,0 +1,12 @@
+namespace MasterOpc.Processing.Resources
+{
+	/// <summary>
+	/// Empty type with no members of its own.
+	/// </summary>
+	public class DummyResources
+	{
+		public DummyResources()
+		{
+		}
+	}
+}
