@@ -21,6 +21,7 @@ using MasterOpc.Processing.DriverDummy;
 using ALVAVIOSystem.Library;
 using ALVAVIOSystem.Library.Xml;
 using System.Diagnostics;
+using StorageBrowseTreeSpace = MasterOpc.Processing.LightBrowseTreeSpace;
 
 
 namespace MasterOpc.Processing

@@ -2,7 +2,7 @@ using System;
 using DarkGray.OpcServer;
 using MasterOpc.Configurator;
 using MasterOpc.Engine;
-using PrilaNo.Diagnostics;
+using SoftTech.Diagnostics;
 using System.Windows.Forms;
 
 namespace MasterOpc.Processing
@@ -136,7 +136,7 @@ namespace MasterOpc.Processing
 			get	{return core.Passport;}
 		}
 
-		public IProcessing Processing
+		public MasterOpc.Engine.IProcessing Processing
 		{
 			get	{return core.Processing;}
 		}

@@ -43,15 +43,11 @@ namespace MasterOpc.Processing
 		/// </summary>
 		static DriverSettings()
 		{
-			// CodeBase is a file URI; the directory part is taken and the settings file name is
-			// appended.
+			// CodeBase is a file URI; its local path gives the directory, and the settings file
+			// name is appended.
 			m_settingsPath = Path.GetDirectoryName
-				(Assembly.GetExecutingAssembly().GetName().CodeBase);
-			m_settingsPath += @"\Settings.xml";
-			// Drops the first six characters of the URI prefix so that a local path remains.
-			m_settingsPath = m_settingsPath.Substring(6,
-				m_settingsPath.Length-6);
-				//сдвигаемся на подстроку "file://
+				(new System.Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+			m_settingsPath = Path.Combine(m_settingsPath, "Settings.xml");
 			if(!File.Exists(m_settingsPath))
 				throw new FileNotFoundException (m_settingsPath+
 					" не найден.");

@@ -8,7 +8,7 @@ using AlvaVio.OPC;
 using ALVAVIOSystem.Library;
 using ALVAVIOSystem.Library.Opc;
 using MasterOpc.Configurator;
-using PrilaNo.Diagnostics;
+using SoftTech.Diagnostics;
 
 
 namespace MasterOpc.Processing

@@ -259,7 +259,7 @@ namespace MasterOpc.Processing
 			{
 				if (_Categories == null)
 				{
-					_Categories = TorteBex.Library.Array<LicenseConstraintCategoryPersist>.Empty;
+					_Categories = MetaTech.Library.Array<LicenseConstraintCategoryPersist>.Empty;
 				}
 				return _Categories;
 			}

@@ -5,6 +5,7 @@ using ALVAVIOSystem.Library;
 using DarkGray.OpcServer;
 using MasterOpc.Configurator;
 using MetaTech.Library;
+using DeviceMirror = MasterOpc.Processing.Processing.DeviceMirror;
 
 namespace MasterOpc.Processing
 {
@@ -75,7 +76,7 @@ namespace MasterOpc.Processing
 		// при добавлении в многопользовательском режиме через серверный конфигуратор вызывается этот метод
 		// т.к. в серверном конфигураторе нет зеркала, то добавляется тег без свойств и дочерних тегов
 		// при возвращении в основное приложение мы обработаем изменения в Synchronize
-		public void SyncronizeDevice(ISchemeElement deviceElement, MasterOpc.Processing.DeviceMirror deviceMirror)
+		public void SyncronizeDevice(ISchemeElement deviceElement, DeviceMirror deviceMirror)
 		{
 			string deviceName = deviceElement.TreeElement.NameInTree;
 			bool hasChanged = true;
@@ -182,7 +183,7 @@ namespace MasterOpc.Processing
 			{
 				// The cast throws InvalidCastException if the scheme ever yields a property of
 				// another type.
-				Property prop = (Property)iprop;
+				MasterOpc.Configurator.Property prop = (MasterOpc.Configurator.Property)iprop;
 				// берем подряд те свойства, которые имеют OpcId
 				if (prop.PropertyDescription.OpcId != null)
 				{
@@ -195,7 +196,7 @@ namespace MasterOpc.Processing
 				element.SchemerItem.OpcProperties);
 		}
 
-		Property MakeProperty(Property schemeProperty, Item parent)
+		Property MakeProperty(MasterOpc.Configurator.Property schemeProperty, Item parent)
 		{
 			Property prop = new Property();
 			prop.Parent = parent;

@@ -58,7 +58,7 @@ namespace MasterOpc.Processing
 				if(!IsLoggingFrames)
 					return;
 
-				LoggerFrame loggerFrame = new LoggerFrame(++_framesCounter, DateTime.UtcNow, kind, frame, description);
+				LoggerFrame loggerFrame = new LoggerFrame(++_framesCounter, DateTime.UtcNow, (DarkGray.OpcServer.FrameKind)kind, frame, description);
 				WriterFramesToFile.AddMessage(loggerFrame.FullString);
 				_frames.Add(loggerFrame);
 
