@@ -170,8 +170,8 @@ namespace MasterOpc.Configurator
 		{
 			isStarted = persist.IsStarted;
 			var descriptions = KindDescription == null ? new PersistPropertyDescription[0] : KindDescription.Properties;
-			AddProperties(descriptions, name => persist.PersistProperties.FirstOrDefault(p => p.Name == name)?.Value);
-			foreach (var child in persist.Elements)
+			AddProperties(descriptions, name => persist.PersistProperties?.FirstOrDefault(p => p.Name == name)?.Value);
+			foreach (var child in persist.Elements ?? new PersistElement[0])
 				children.Add(new SchemeElement(this, child, types));
 		}
 

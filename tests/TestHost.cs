@@ -33,8 +33,6 @@ namespace MasterOpc.Processing.Tests
 		{
 			foreach (var name in new[] { "Description.str", "DescriptionAddGroups.str", "MasterOpc.Config", "Adapters.xml", "Remote.config", "messages.log", "frames.log", "scheme.xml" })
 				File.Delete(PathOf(name));
-			foreach (var file in Directory.GetFiles(Dir, "*.m_opc_license"))
-				File.Delete(file);
 			foreach (var dir in Directory.GetDirectories(Dir).Where(d => Path.GetFileName(d).StartsWith("ServerConfig") || Path.GetFileName(d).StartsWith("ServerLibraries") || Path.GetFileName(d).StartsWith("Состояние сервера")))
 				Directory.Delete(dir, true);
 		}
@@ -89,6 +87,7 @@ namespace MasterOpc.Processing.Tests
 			DarkGray.Working.Runtime.RuntimeMode = true;
 			MasterOpc_BuildConfig.DriverKey = Guid.Empty;
 			MasterOpc_BuildConfig.SignKey = key.ToXmlString(false);
+			DeleteLicences();
 			if (withLicence)
 				WriteLicence("open", "<DriverName>" + SimulatorFactory + "</DriverName>");
 		}
@@ -114,8 +113,15 @@ namespace MasterOpc.Processing.Tests
 			return signed.GetXml().OuterXml;
 		}
 
+		static void DeleteLicences()
+		{
+			foreach (var file in Directory.GetFiles(Host.Dir, "*.m_opc_license"))
+				File.Delete(file);
+		}
+
 		public void Dispose()
 		{
+			DeleteLicences();
 			DarkGray.Working.Runtime.RuntimeMode = false;
 			MasterOpc_BuildConfig.DriverKey = driverKey;
 			MasterOpc_BuildConfig.SignKey = signKey;
