@@ -504,6 +504,7 @@ namespace MasterOpc.Processing
                     element.Data.IsStarted = false;
                 }
                 this.SynchronizeStatic();
+                this.DriverItems2.Remove(this.Root);
                 this.runtimeDriver.Dispose();
                 this.runtimeDriver = null;
                 System.Diagnostics.Trace.WriteLine("Драйвер остановлен");
