@@ -504,7 +504,7 @@ namespace MasterOpc.Processing
                     element.Data.IsStarted = false;
                 }
                 this.SynchronizeStatic();
-                this.DriverItems2.Remove(this.Root);
+                this.DriverItems2.Remove(this.Root); // the root maps onto the driver itself, so its entry goes with it
                 this.runtimeDriver.Dispose();
                 this.runtimeDriver = null;
                 System.Diagnostics.Trace.WriteLine("Драйвер остановлен");
