@@ -172,7 +172,7 @@ namespace MasterOpc.Processing
 				IDriverElementInfo driverInfo = null;
 				try
 				{
-					driverInfo = Add(info, processingItems, driverItems);
+					driverInfo = Add(info, driver, processingItems, driverItems);
 				}
 				catch (UserException exc)
 				{
@@ -255,14 +255,15 @@ namespace MasterOpc.Processing
 
 		private static IDriverElementInfo Add(
 			SourceElementInfo source, 
+			IDriverElement driver,
 			ProcessingItems processingItems,
 			IDriverItems driverItems
 			)
 		{
-			// The tree root maps onto the driver itself, with no parent and an adapter with no
-			// runtime element.
+			// The tree root maps onto the driver's IDriverElement service (a wrapped driver
+			// refuses AddChild on itself), with no parent and an adapter with no runtime element.
 			if (source.SchemeElement != null && source.SchemeElement == source.SchemeElement.TreeServices.Root)
-				return driverItems.Add(source.SourceElement, driverItems.Driver, null, new DriverItemAdapter(null, null));
+				return driverItems.Add(source.SourceElement, driver, null, new DriverItemAdapter(null, null));
 
 			IDriverElementInfo parentInfo = driverItems.Find(source.Parent);
 			if (parentInfo == null)

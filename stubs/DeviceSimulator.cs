@@ -98,8 +98,11 @@ namespace DeviceSimulator
 		protected virtual string State => "";
 	}
 
-	/// <summary>The simulated bus: its children are devices.</summary>
-	public class SimulatorDriver : SimulatedElement, IDriver, SoftTech.Diagnostics.IDumping
+	/// <summary>
+	/// The simulated bus: its children are devices. It is startable, as the driver-thread
+	/// adapter expects of a driver.
+	/// </summary>
+	public class SimulatorDriver : SimulatedElement, IDriver, IStartableElement, SoftTech.Diagnostics.IDumping
 	{
 		public SimulatorDriver(IServices services) : base(null, null, null)
 		{
@@ -116,6 +119,19 @@ namespace DeviceSimulator
 		public void LogFrame(FrameKind kind, object value, string description)
 		{
 			Services?.Logger.AddFrame(Encoding.UTF8.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""), kind, description);
+		}
+
+		/// <summary>The devices start one by one; the bus itself has nothing more to start.</summary>
+		public void Start()
+		{
+		}
+
+		/// <summary>Stopping the bus stops its devices.</summary>
+		public void Stop()
+		{
+			lock (children)
+				foreach (DeviceElement device in children)
+					device.Stop();
 		}
 
 		public void Dump(string folder)

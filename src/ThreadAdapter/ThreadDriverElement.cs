@@ -45,8 +45,8 @@ namespace MasterOpc.Processing.ThreadAdapter
 		#region IServiceProvider Members
 		
 		/// <summary>
-		/// The runtime element wrapper is created once per service type and cached; other types
-		/// return null.
+		/// The runtime and historic element wrappers are created once per service type and cached;
+		/// other types return null.
 		/// </summary>
 		public object GetService(System.Type serviceType)
 		{
@@ -61,6 +61,14 @@ namespace MasterOpc.Processing.ThreadAdapter
 					services[serviceType] = runtimeElement;
 					return runtimeElement;
 				}
+			}
+			// The historic twin is handed on too, wrapped the same way, so HDA reads and advises
+			// reach the driver's thread.
+			if (serviceType == typeof (IHistoricRuntimeElement))
+			{
+				IHistoricRuntimeElement historic = ServiceHlp.FindService (element, typeof(IHistoricRuntimeElement)) as IHistoricRuntimeElement;
+				if (historic != null)
+					return services[serviceType] = new HistoricRuntimeElement (context, historic);
 			}
 			return null;
 		}

@@ -18,9 +18,9 @@ namespace MasterOpc.Processing.ThreadAdapter
 		public void OnRead(AlvaVio.OPC.OpcValue[] values)
 		{
 			// The answer from the driver is handed back to the toolkit's thread without waiting.
-			// The array is cast to object[] so that it travels as the whole argument list, one
-			// value per parameter.
-			toolkitProxy.AsyncInvoke(new OnReadHandler(answer.OnRead), (object[])values);
+			// The array is wrapped in an argument list of its own, so it travels as the one
+			// argument (a bare cast to object[] would spread it over the params).
+			toolkitProxy.AsyncInvoke(new OnReadHandler(answer.OnRead), new object[]{values});
 		}
 
 		public void OnRead(int error)

@@ -30,9 +30,9 @@ namespace MasterOpc.Processing.ThreadAdapter
 
 		void IItemCallback.OnData(OpcValue[] values)
 		{
-           	// The array is cast to object[] so it is passed as one argument, not spread into
-           	// several.
-           	toolkitProxy.AsyncInvoke(new OnObsoleteDataHandler(callback.OnData), (object[])values);    
+           	// The array is wrapped in an argument list of its own so it is passed as one
+           	// argument, not spread into several.
+           	toolkitProxy.AsyncInvoke(new OnObsoleteDataHandler(callback.OnData), new object[]{values});    
 		}
 
 		public TimeSpan SubscribePeriod
