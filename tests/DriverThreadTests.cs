@@ -62,13 +62,8 @@ namespace MasterOpc.Processing.Tests
 		{
 			using (new Gates())
 			{
-				// Host.NewCore cleans Adapters.xml away, so the core is made here as it makes it.
-				Host.Clean();
-				File.WriteAllText(Host.PathOf("Adapters.xml"), "<Adapters><Adapter type=\"" + typeof(DriverThreadAddOn).FullName + "\" assembly=\"MasterOpc.Processing.Tests.dll\" /></Adapters>");
-				File.WriteAllText(Host.PathOf("scheme.xml"), "<Element><Element Kind=\"Device\" Name=\"Dev\" IsStarted=\"true\"><Element Kind=\"Tag\" Name=\"T1\" /></Element></Element>");
-				Directory.CreateDirectory(Host.PathOf("ServerConfig"));
-				File.WriteAllText(Host.PathOf("ServerConfig/MasterOpc.Config"), "<Config><DefaultFileName>scheme.xml</DefaultFileName></Config>");
-				var core = Host.OnMain(() => new Core(false));
+				var core = Host.NewCore("<Element><Element Kind=\"Device\" Name=\"Dev\" IsStarted=\"true\"><Element Kind=\"Tag\" Name=\"T1\" /></Element></Element>",
+					adapters: "<Adapters><Adapter type=\"" + typeof(DriverThreadAddOn).FullName + "\" assembly=\"MasterOpc.Processing.Tests.dll\" /></Adapters>");
 				try
 				{
 					Host.OnMain(() => core.Processing.IsRunTime = true);

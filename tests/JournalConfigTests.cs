@@ -111,9 +111,10 @@ namespace MasterOpc.Processing.Tests
 		[Fact]
 		public void TheConfigurationIsLoadedNextToTheProgramThenInServerConfigThenFromTheOldFile()
 		{
-			Host.Clean();
-			try
+			// On Main, where the save timers of earlier cores tick, so none writes in between.
+			Host.OnMain(() =>
 			{
+				Host.Clean();
 				Write("MasterOpc.Config", "exe.xml");
 				Write("ServerConfig/MasterOpc.Config", "server.xml");
 				Write("ServerConfig/MasterOpcHda.Config", "old.xml");
@@ -124,20 +125,16 @@ namespace MasterOpc.Processing.Tests
 				Assert.Equal("old.xml", ConfigFiles.Loaded().DefaultFileName);
 				File.Delete(Host.PathOf("ServerConfig/MasterOpcHda.Config"));
 				Assert.Null(ConfigFiles.Loaded().DefaultFileName);
-			}
-			finally
-			{
 				Host.Clean();
-			}
+			});
 		}
 
 		[Fact]
 		public void ABrokenConfigurationIsReportedAndTheDefaultsAreSavedEvery30Seconds()
 		{
-			var core = Host.NewCore();
+			var core = Host.NewCore(config: "<Config><Default");
 			try
 			{
-				Write("ServerConfig/MasterOpc.Config", null);
 				var config = Host.OnMain(() => core.Config);
 				Assert.Contains("XML", Host.Messages(core).Single());
 				Assert.True(config.IsShowItemValues);

@@ -37,17 +37,33 @@ namespace MasterOpc.Processing.Tests
 				Directory.Delete(dir, true);
 		}
 
-		/// <summary>A new core in a clean folder, with the scheme given as XML (none: an empty root).</summary>
-		public static Core NewCore(string scheme = null)
+		/// <summary>
+		/// A new core in a clean folder, with the scheme given as XML (none: an empty root) and
+		/// the configuration and the add-ons given as XML. The configuration is read at once, on
+		/// Main, where the save timers of earlier cores tick, so none of them can write the file
+		/// in between.
+		/// </summary>
+		public static Core NewCore(string scheme = null, string config = null, string adapters = null)
 		{
-			Clean();
-			if (scheme != null)
+			return OnMain(() =>
 			{
-				File.WriteAllText(PathOf("scheme.xml"), scheme);
-				Directory.CreateDirectory(PathOf("ServerConfig"));
-				File.WriteAllText(PathOf("ServerConfig/MasterOpc.Config"), "<Config><DefaultFileName>scheme.xml</DefaultFileName></Config>");
-			}
-			return OnMain(() => new Core(false));
+				Clean();
+				if (adapters != null)
+					File.WriteAllText(PathOf("Adapters.xml"), adapters);
+				if (scheme != null)
+				{
+					File.WriteAllText(PathOf("scheme.xml"), scheme);
+					config = config ?? "<Config><DefaultFileName>scheme.xml</DefaultFileName></Config>";
+				}
+				if (config != null)
+				{
+					Directory.CreateDirectory(PathOf("ServerConfig"));
+					File.WriteAllText(PathOf("ServerConfig/MasterOpc.Config"), config);
+				}
+				var core = new Core(false);
+				core.Config.ToString();
+				return core;
+			});
 		}
 
 		public static void Dispose(Core core)
