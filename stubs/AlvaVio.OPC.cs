@@ -61,7 +61,6 @@ namespace Alvavio.Opc
 	/// <summary>HDA aggregates.</summary>
 	public enum Aggregate
 	{
-		NoAggregate = 0,
 		Average = 3,
 		Minimum = 8,
 		Maximum = 10,

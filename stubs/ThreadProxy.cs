@@ -34,13 +34,24 @@ public static class ThreadProxy
 		readonly Queue<Call> calls = new Queue<Call>();
 		public readonly AutoResetEvent Arrived = new AutoResetEvent(false);
 
+		/// <summary>
+		/// While it waits, the calling thread runs the calls queued to itself, so that two
+		/// threads calling each other do not wait for each other for ever.
+		/// </summary>
 		public object Invoke(Delegate method, params object[] args)
 		{
 			if (Thread.CurrentThread == owner)
 				return method.DynamicInvoke(args);
 			var call = new Call { Method = method, Args = args, Done = new ManualResetEvent(false) };
 			Enqueue(call);
-			call.Done.WaitOne();
+			var own = current;
+			while (!call.Done.WaitOne(0))
+			{
+				if (own == null)
+					call.Done.WaitOne();
+				else if (WaitHandle.WaitAny(new WaitHandle[] { call.Done, own.Arrived }) == 1)
+					own.Process(true);
+			}
 			call.Done.Close();
 			if (call.Error != null)
 				throw call.Error;
