@@ -36,46 +36,36 @@ namespace MasterOpc.Processing.Tests
 		[Fact]
 		public void ChildrenOfADynamicGroupComeAndGoWithItsListAndWithRuntime()
 		{
-			using (new Gates())
+			Host.InRuntime(Scheme, core =>
 			{
-				var core = Host.NewCore(Scheme);
-				try
-				{
-					Host.OnMain(() => core.Processing.IsRunTime = true);
-					Assert.True(core.Processing.IsRunTime);
-					var group = Host.OnMain(() => ((IProcessing)core.Processing).RegisterItem(new GroupItem()));
+				var group = Host.OnMain(() => ((IProcessing)core.Processing).RegisterItem(new GroupItem()));
 
-					Write(core, group, "a;b");
-					Assert.True(Host.WaitUntil(() => Find(core, "Dev:G:b") != null));
-					var a = Find(core, "Dev:G:a");
-					Assert.True(a.Data.IsDaItem);
-					// The next static sync gives each child a driver element under the group's.
-					Assert.True(Host.WaitUntil(() => core.Processing.DriverItems2.Find(a) != null));
-					Assert.Same(core.Processing.DriverItems2.Find(Find(core, "Dev:G")).DriverElement, core.Processing.DriverItems2.Find(a).ParentDriverElement);
+				Write(core, group, "a;b");
+				Assert.True(Host.WaitUntil(() => Find(core, "Dev:G:b") != null));
+				var a = Find(core, "Dev:G:a");
+				Assert.True(a.Data.IsDaItem);
+				// The next static sync gives each child a driver element under the group's.
+				Assert.True(Host.WaitUntil(() => core.Processing.DriverItems2.Find(a) != null));
+				Assert.Same(core.Processing.DriverItems2.Find(Find(core, "Dev:G")).DriverElement, core.Processing.DriverItems2.Find(a).ParentDriverElement);
 
-					// The same list again leaves the children as they are; a new list rebuilds them.
-					Write(core, group, "a;b");
-					Assert.Same(a, Find(core, "Dev:G:a"));
-					Write(core, group, "a;c");
-					Assert.NotNull(Find(core, "Dev:G:c"));
-					Assert.Null(Find(core, "Dev:G:b"));
-					Assert.NotSame(a, Find(core, "Dev:G:a"));
-					Assert.True(Host.WaitUntil(() => core.Processing.DriverItems2.Find(a) == null && core.Processing.DriverItems2.Find(Find(core, "Dev:G:c")) != null));
+				// The same list again leaves the children as they are; a new list rebuilds them.
+				Write(core, group, "a;b");
+				Assert.Same(a, Find(core, "Dev:G:a"));
+				Write(core, group, "a;c");
+				Assert.NotNull(Find(core, "Dev:G:c"));
+				Assert.Null(Find(core, "Dev:G:b"));
+				Assert.NotSame(a, Find(core, "Dev:G:a"));
+				Assert.True(Host.WaitUntil(() => core.Processing.DriverItems2.Find(a) == null && core.Processing.DriverItems2.Find(Find(core, "Dev:G:c")) != null));
 
-					// An empty list: no children.
-					Write(core, group, "");
-					Assert.Empty(Find(core, "Dev:G").TreeElement.ChildElements);
+				// An empty list: no children.
+				Write(core, group, "");
+				Assert.Empty(Find(core, "Dev:G").TreeElement.ChildElements);
 
-					Write(core, group, "d");
-					Assert.NotNull(Find(core, "Dev:G:d"));
-					Host.OnMain(() => core.Processing.IsRunTime = false);
-					Assert.True(Host.WaitUntil(() => Find(core, "Dev:G:d") == null));
-				}
-				finally
-				{
-					Host.Dispose(core);
-				}
-			}
+				Write(core, group, "d");
+				Assert.NotNull(Find(core, "Dev:G:d"));
+				Host.OnMain(() => core.Processing.IsRunTime = false);
+				Assert.True(Host.WaitUntil(() => Find(core, "Dev:G:d") == null));
+			});
 		}
 	}
 }

@@ -45,21 +45,6 @@ namespace MasterOpc.Processing.Tests
 			public void OnReadAttribute(OpcHdaAttribute attribute) { Attribute = attribute; }
 		}
 
-		static void InRuntime(Action<Core> body)
-		{
-			using (new Gates())
-			{
-				var core = Host.NewCore(Scheme);
-				try
-				{
-					Host.OnMain(() => core.Processing.IsRunTime = true);
-					Assert.True(core.Processing.IsRunTime);
-					body(core);
-				}
-				finally { Host.Dispose(core); }
-			}
-		}
-
 		static IProcessingItem Da(Core core, Client client) => Host.OnMain(() => ((DarkGray.OpcServer.IProcessing)core.Processing).RegisterItem(client));
 
 		static IHdaProcessingItem Hda(Core core, string name) => Host.OnMain(() => core.Processing.RegisterItem(new Client(name)));
@@ -69,7 +54,7 @@ namespace MasterOpc.Processing.Tests
 		[Fact]
 		public void DaItemGetsTheDriverValuesAtMostOncePerItsPeriodUntilUnregistered()
 		{
-			InRuntime(core =>
+			Host.InRuntime(Scheme, core =>
 			{
 				var fast = new Client("Dev:T1");
 				var slow = new Client("Dev:T1", 1000);
@@ -105,7 +90,7 @@ namespace MasterOpc.Processing.Tests
 		[Fact]
 		public void DaReadAndWriteAnswerErrorsWhereTheDriverHasNoValueOrNoElement()
 		{
-			InRuntime(core =>
+			Host.InRuntime(Scheme, core =>
 			{
 				var unwritten = new Client("Dev:T2");
 				Host.OnMain(() => Da(core, unwritten).Read(unwritten));
@@ -127,7 +112,7 @@ namespace MasterOpc.Processing.Tests
 		[Fact]
 		public void HdaItemsAndAggregatesAreRegisteredForHdaElementsOnly()
 		{
-			InRuntime(core =>
+			Host.InRuntime(Scheme, core =>
 			{
 				Assert.Null(Hda(core, "Dev"));
 				var aggregates = Host.OnMain(() => core.Processing.RegisterAggregates(new Client("Dev:T1")));
@@ -140,7 +125,7 @@ namespace MasterOpc.Processing.Tests
 		[Fact]
 		public void HdaReadsAnswerTheDriverHistoryAndAdvisePushesNewValuesUntilUnadvised()
 		{
-			InRuntime(core =>
+			Host.InRuntime(Scheme, core =>
 			{
 				var writer = new Client("Dev:T1");
 				var da = Da(core, writer);
@@ -174,7 +159,7 @@ namespace MasterOpc.Processing.Tests
 		[Fact]
 		public void HdaAttributesAnswerOneStampedValueFromTheElementAndModifiedReadsAnswerNone()
 		{
-			InRuntime(core =>
+			Host.InRuntime(Scheme, core =>
 			{
 				var client = new Client("Dev:T1");
 				var item = Hda(core, "Dev:T1");

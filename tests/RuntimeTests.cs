@@ -118,83 +118,55 @@ namespace MasterOpc.Processing.Tests
 		[Fact]
 		public void StartMakesTheSchemeDriverElementsAndStopRemovesThem()
 		{
-			using (new Gates())
+			Host.InRuntime(Scheme, core =>
 			{
-				var core = Host.NewCore(Scheme);
-				try
+				// Group flattened, "Off" left out with its tag, runtime properties as children,
+				// "Perm" started with the runtime, "Bad" stopped on its refused aggregate.
+				Assert.Equal(new[]
 				{
-					Host.OnMain(() => core.Processing.IsRunTime = true);
-					Assert.True(core.Processing.IsRunTime);
-					// Group flattened, "Off" left out with its tag, runtime properties as children,
-					// "Perm" started with the runtime, "Bad" stopped on its refused aggregate.
-					Assert.Equal(new[]
-					{
-						" in -", "Dev in -", "Dev:G:T2 in Dev", "Dev:T1 in Dev", "Dev:T1:Avg in T1", "Perm in -", "WriteCount in T1", "WriteCount in T2",
-					}, DriverTree(core));
-					var dev = Device(core, "Dev");
-					Assert.True(dev.IsStarted && Device(core, "Perm").IsStarted);
-					Assert.False(Element(core, "Bad").Data.IsStarted);
-					var messages = Host.Messages(core);
-					Assert.Contains("Элемент 'Bad' не может содержать элемент вида 'Aggregate'", messages);
-					Assert.Contains("Ошибка. Элемент 'Bad' прекращаем переводить в режим исполнения", messages);
-					Assert.Equal("Драйвер успешно стартовал", messages.Last());
+					" in -", "Dev in -", "Dev:G:T2 in Dev", "Dev:T1 in Dev", "Dev:T1:Avg in T1", "Perm in -", "WriteCount in T1", "WriteCount in T2",
+				}, DriverTree(core));
+				var dev = Device(core, "Dev");
+				Assert.True(dev.IsStarted && Device(core, "Perm").IsStarted);
+				Assert.False(Element(core, "Bad").Data.IsStarted);
+				var messages = Host.Messages(core);
+				Assert.Contains("Элемент 'Bad' не может содержать элемент вида 'Aggregate'", messages);
+				Assert.Contains("Ошибка. Элемент 'Bad' прекращаем переводить в режим исполнения", messages);
+				Assert.Equal("Драйвер успешно стартовал", messages.Last());
 
-					Host.OnMain(() => core.Processing.IsRunTime = false);
-					Assert.False(core.Processing.IsRunTime);
-					Assert.Empty(Host.OnMain(() => core.Processing.DriverItems2.All.Cast<object>().ToArray()));
-					Assert.False(dev.IsStarted);
-					Assert.Equal("Драйвер остановлен", Host.Messages(core).Last());
-				}
-				finally
-				{
-					Host.Dispose(core);
-				}
-			}
+				Host.OnMain(() => core.Processing.IsRunTime = false);
+				Assert.False(core.Processing.IsRunTime);
+				Assert.Empty(Host.OnMain(() => core.Processing.DriverItems2.All.Cast<object>().ToArray()));
+				Assert.False(dev.IsStarted);
+				Assert.Equal("Драйвер остановлен", Host.Messages(core).Last());
+			});
 		}
 
 		[Fact]
 		public void ASecondStartAddsTheElementsUnderTheNewDriver()
 		{
-			using (new Gates())
+			Host.InRuntime(Scheme, core =>
 			{
-				var core = Host.NewCore(Scheme);
-				try
-				{
-					Host.OnMain(() => core.Processing.IsRunTime = true);
-					Host.OnMain(() => core.Processing.IsRunTime = false);
-					Host.OnMain(() => core.Processing.IsRunTime = true);
-					// The stop marked every startable element not started: only "Perm" runs again.
-					Assert.Equal(new[] { " in -", "Perm in -" }, DriverTree(core));
-				}
-				finally
-				{
-					Host.Dispose(core);
-				}
-			}
+				Host.OnMain(() => core.Processing.IsRunTime = false);
+				Host.OnMain(() => core.Processing.IsRunTime = true);
+				// The stop marked every startable element not started: only "Perm" runs again.
+				Assert.Equal(new[] { " in -", "Perm in -" }, DriverTree(core));
+			});
 		}
 
 		[Fact]
 		public void GlobalTimerResynchronisesAndStopsTheDriverWhenTheKeyGoes()
 		{
-			using (new Gates())
+			Host.InRuntime(Scheme, core =>
 			{
-				var core = Host.NewCore(Scheme);
-				try
-				{
-					Host.OnMain(() => core.Processing.IsRunTime = true);
-					Host.OnMain(() => Element(core, "Off").Data.IsStarted = true);
-					Assert.True(Host.WaitUntil(() => DriverTree(core).Contains("Off:T3 in Off")));
-					Assert.True(Device(core, "Off").IsStarted);
+				Host.OnMain(() => Element(core, "Off").Data.IsStarted = true);
+				Assert.True(Host.WaitUntil(() => DriverTree(core).Contains("Off:T3 in Off")));
+				Assert.True(Device(core, "Off").IsStarted);
 
-					DarkGray.Working.Runtime.RuntimeMode = false;
-					Assert.True(Host.WaitUntil(() => !core.Processing.IsRunTime));
-					Assert.Equal("Драйвер остановлен", Host.Messages(core).Last());
-				}
-				finally
-				{
-					Host.Dispose(core);
-				}
-			}
+				DarkGray.Working.Runtime.RuntimeMode = false;
+				Assert.True(Host.WaitUntil(() => !core.Processing.IsRunTime));
+				Assert.Equal("Драйвер остановлен", Host.Messages(core).Last());
+			});
 		}
 	}
 }

@@ -71,6 +71,22 @@ namespace MasterOpc.Processing.Tests
 			OnMain(() => core.Dispose());
 		}
 
+		/// <summary>Runs body with runtime started behind the gates on a new core with the scheme.</summary>
+		public static void InRuntime(string scheme, Action<Core> body)
+		{
+			using (new Gates())
+			{
+				var core = NewCore(scheme);
+				try
+				{
+					OnMain(() => core.Processing.IsRunTime = true);
+					Assert.True(core.Processing.IsRunTime);
+					body(core);
+				}
+				finally { Dispose(core); }
+			}
+		}
+
 		public static bool WaitUntil(Func<bool> condition, int milliseconds = 5000)
 		{
 			var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
