@@ -308,6 +308,7 @@ namespace ALVAVIOSystem.Library
 		readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 		readonly List<Icon> frames = new List<Icon>();
 		int frame;
+		int period;
 
 		public SysTray(string text, Icon icon, ContextMenu menu)
 		{
@@ -336,7 +337,7 @@ namespace ALVAVIOSystem.Library
 		public void StartAnimation(int delay, int period)
 		{
 			timer.Interval = Math.Max(1, delay);
-			timer.Tag = period;
+			this.period = period;
 			timer.Start();
 		}
 
@@ -348,7 +349,7 @@ namespace ALVAVIOSystem.Library
 
 		void NextFrame()
 		{
-			timer.Interval = Math.Max(1, (int)timer.Tag);
+			timer.Interval = Math.Max(1, period);
 			if (frames.Count == 0)
 				return;
 			notifyIcon.Icon = frames[frame++ % frames.Count];

@@ -256,7 +256,7 @@ namespace MasterOpc.Configurator
 			Id = Id,
 			IsStarted = IsStarted,
 			PersistProperties = properties.Select(p => new PersistProperty(p.Name, Convert.ToString(p.Value, CultureInfo.InvariantCulture))).ToArray(),
-			Elements = children.OfType<ISchemeElement>().Select(child => child.Services.PersistElement).ToArray(),
+			Elements = children.Select(child => child.Services.PersistElement).ToArray(),
 		};
 	}
 
