@@ -273,10 +273,8 @@ namespace MasterOpc.Processing
 
 		public IBrowseTreeSpaceItem[] BrowseChilds(string fullName)
 		{
-			// For an empty name the root itself is returned as the only child, not the list of
-			// devices.
-			if (fullName == null) return new IBrowseTreeSpaceItem[] { rootItem };
-			if (fullName == "") return new IBrowseTreeSpaceItem[] { rootItem };
+			// An empty name (or null) names the root, whose children are the devices.
+			if (fullName == null) fullName = "";
 			Item item;
 			IBrowseTreeSpaceItem[] res;
 			lock (locker)

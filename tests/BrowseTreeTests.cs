@@ -19,6 +19,7 @@ namespace MasterOpc.Processing.Tests
     </Element>
     <Element Kind=""Tag"" Name=""T2"" />
   </Element>
+  <Element Kind=""Device"" Name=""Aux"" />
 </Element>";
 
 		static int Generation() => (int)SoftTech.Diagnostics.StateSaver.Current.Save().Single(item => item.Key == "BrowseTreeGeneration").Value;
@@ -30,6 +31,9 @@ namespace MasterOpc.Processing.Tests
 			try
 			{
 				var tree = core.GetTreeSpaceThreadSafe();
+				// The top, "" or null, answers the devices in the tree's order.
+				Assert.Equal(new[] { "Aux", "Dev" }, tree.BrowseChilds("").Select(item => item.FullName));
+				Assert.Equal(new[] { "Aux", "Dev" }, tree.BrowseChilds(null).Select(item => item.FullName));
 				Assert.Equal(new[] { "Dev:T1", "Dev:T2" }, tree.BrowseChilds("Dev").Select(item => item.FullName));
 				Assert.Equal(new[] { "Dev:T1:Max" }, tree.BrowseChilds("Dev:T1").Select(item => item.FullName));
 
