@@ -15,7 +15,7 @@ namespace MasterOpc.Processing.Tests
 	/// <summary>The add-on Adapters.xml lists: runs the factory it is given on the thread "DriverThread".</summary>
 	public class DriverThreadAddOn : IDriverFactory
 	{
-		public static string DriverCreatedOn;
+		public static string DriverCreatedOn, DriverDisposedOn;
 		readonly IDriverFactory wrapped;
 
 		public DriverThreadAddOn(IDriverFactory source)
@@ -34,7 +34,14 @@ namespace MasterOpc.Processing.Tests
 			public Probe(IDriverFactory source) { this.source = source; }
 			public IServices Services { get => source.Services; set => source.Services = value; }
 			public IDescriptionGenerator CreateGenerator() => source.CreateGenerator();
-			public IDriver CreateDriver() { DriverCreatedOn = Thread.CurrentThread.Name; return source.CreateDriver(); }
+			public IDriver CreateDriver() { DriverCreatedOn = Thread.CurrentThread.Name; return new Driver(source.Services); }
+		}
+
+		/// <summary>The simulated driver, noting the thread it is disposed on.</summary>
+		class Driver : DeviceSimulator.SimulatorDriver, IDisposable
+		{
+			public Driver(IServices services) : base(services) { }
+			void IDisposable.Dispose() { DriverDisposedOn = Thread.CurrentThread.Name; base.Dispose(); }
 		}
 	}
 
@@ -88,6 +95,7 @@ namespace MasterOpc.Processing.Tests
 
 					Host.OnMain(() => core.Processing.IsRunTime = false);
 					Assert.False(core.Processing.IsRunTime);
+					Assert.Equal("DriverThread", DriverThreadAddOn.DriverDisposedOn);
 				}
 				finally
 				{

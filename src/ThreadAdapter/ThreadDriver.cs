@@ -48,9 +48,8 @@ namespace MasterOpc.Processing.ThreadAdapter
 		
 		public void Dispose()
 		{
-			// Disposing only stops the driver on its thread; the driver itself is not disposed
-			// here.
-			driverProxy.Invoke(new ExecuteFunctor(((IStartableElement)driver).Stop));
+			// The driver is disposed on its own thread.
+			driverProxy.Invoke(new ExecuteFunctor(driver.Dispose));
 		}
 
 		private Hashtable services = new Hashtable();
