@@ -64,7 +64,7 @@ namespace MasterOpc.Processing
 		  } 
 		}
 		public bool IsOpcDa { get { return true; } }
-		public string OpcFullName { get { return element.TreeElement.NameInTree; } }
+		public string OpcFullName { get { return element.GetFullName(); } }
 		public RemoteTreeElement[] Childs
 		{
 			get

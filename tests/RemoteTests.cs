@@ -42,6 +42,7 @@ namespace MasterOpc.Processing.Tests
 				var device = Assert.Single(root.Childs);
 				Assert.Equal("Dev", device.Name);
 				Assert.Equal(new[] { "T1", "T2" }, device.Childs.Select(child => child.Name).ToArray());
+				Assert.Equal("Dev:T1", device.Childs[0].OpcFullName);
 			}
 			finally
 			{
