@@ -184,17 +184,16 @@ namespace MasterOpc.Processing
 					TraceHlp.WriteException(exc);
 				}
 
-				// The first failed add ends the whole add loop, not just this element. The nearest
-				// startable ancestor is marked not started; elements after it in the list are not
-				// added in this pass.
+				// A failed add skips only this element; the nearest startable ancestor is marked
+				// not started, and the other elements in the list are still added.
 				if (driverInfo == null)
 				{
 					ISchemeElement stop = FindParentStopableElement(info.SchemeElement, info.Parent);
 					if (stop == null || !stop.Data.IsStarted)
-						break;
+						continue;
 					stop.Data.IsStarted = false;
 					logger.AddMessage(String.Format("Ошибка. Элемент '{0}' прекращаем переводить в режим исполнения", stop.GetFullName()));
-					break;
+					continue;
 				}
 					
 

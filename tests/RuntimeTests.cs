@@ -143,6 +143,17 @@ namespace MasterOpc.Processing.Tests
 		}
 
 		[Fact]
+		public void AnElementTheDriverRefusesLeavesTheOthersToBeAdded()
+		{
+			// A tag at the top, where the driver takes devices only, and no startable element above it.
+			Host.InRuntime(@"<Element><Element Kind=""Tag"" Name=""Stray"" /><Element Kind=""Device"" Name=""Dev"" IsStarted=""true""><Element Kind=""Tag"" Name=""T1"" /></Element></Element>", core =>
+			{
+				Assert.Equal(new[] { " in -", "Dev in -", "Dev:T1 in Dev", "WriteCount in T1" }, DriverTree(core));
+				Assert.Contains(Host.Messages(core), message => message.EndsWith("не может содержать элемент вида 'Tag'"));
+			});
+		}
+
+		[Fact]
 		public void ASecondStartAddsTheElementsUnderTheNewDriver()
 		{
 			Host.InRuntime(Scheme, core =>
