@@ -111,7 +111,7 @@ namespace MasterOpc.Processing {
 				string fileName = Path.Combine(Application.StartupPath, ConfigFileName);
 			
 				if(File.Exists(fileName))
-					using(Stream stream = new FileStream(fileName, FileMode.Open))
+					using(Stream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
 						return (Config)XmlSerialization.Load(typeof(Config), stream);
 			}
 			catch(Exception)

@@ -119,6 +119,9 @@ namespace MasterOpc.Processing.Tests
 				Write("ServerConfig/MasterOpc.Config", "server.xml");
 				Write("ServerConfig/MasterOpcHda.Config", "old.xml");
 				Assert.Equal("exe.xml", ConfigFiles.Loaded().DefaultFileName);
+				// A file that may only be read, here because another reader holds it, loads too.
+				using (new FileStream(Host.PathOf("MasterOpc.Config"), FileMode.Open, FileAccess.Read, FileShare.Read))
+					Assert.Equal("exe.xml", ConfigFiles.Loaded().DefaultFileName);
 				Write("MasterOpc.Config", null);
 				Assert.Equal("server.xml", ConfigFiles.Loaded().DefaultFileName);
 				File.Delete(Host.PathOf("ServerConfig/MasterOpc.Config"));
