@@ -999,13 +999,16 @@ namespace MasterOpc.Processing
         /// <param name="serverLocker"></param>
         public void ShowGuiInMainThread(IDisposable serverLocker)
         {
-            // A form that was closed is disposed and gets recreated on the next call.
+            // A form that was closed is disposed and gets recreated on the next call. A new form
+            // holds the locker until it is closed; an open one already holds its own.
             if (form == null || form.IsDisposed)
             {
                 form = NewForm(serverLocker);
 
                 form.Show();
             }
+            else if (serverLocker != null)
+                serverLocker.Dispose();
 
             if (form.WindowState == FormWindowState.Minimized)
             {
@@ -1022,11 +1025,6 @@ namespace MasterOpc.Processing
         /// <param name="serverLocker"></param>
 		public void ShowGui(System.IDisposable serverLocker)
         {
-            // The locker is disposed before the form is shown and is then passed to the form
-            // already disposed.
-            if (serverLocker != null)
-                serverLocker.Dispose();
-
             // Showing the form always goes through the UI dispatcher, per the class note about
             // concurrent form access.
             Invoke(new ShowGuiHandler(ShowGuiInMainThread), new object[] { serverLocker });

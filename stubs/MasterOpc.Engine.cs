@@ -105,14 +105,14 @@ namespace MasterOpc.Engine
 	}
 
 	/// <summary>
-	/// Hands out the one running core under a lock held until Dispose. The start registers the
-	/// core; a locker made with wait set waits until it is registered.
+	/// Hands out the one running core and holds the server until Dispose; here the server runs
+	/// until the process ends, so the hold keeps nothing more. The start registers the core; a
+	/// locker made with wait set waits until it is registered.
 	/// </summary>
 	public class CoreLocker : IDisposable
 	{
 		static readonly object sync = new object();
 		static ICore registered;
-		bool isLocked;
 
 		public static void Register(ICore core)
 		{
@@ -129,21 +129,18 @@ namespace MasterOpc.Engine
 
 		public CoreLocker(bool wait, string owner)
 		{
-			Monitor.Enter(sync);
-			isLocked = true;
-			while (wait && registered == null)
-				Monitor.Wait(sync);
-			Core = registered;
+			lock (sync)
+			{
+				while (wait && registered == null)
+					Monitor.Wait(sync);
+				Core = registered;
+			}
 		}
 
 		public ICore Core { get; }
 
 		public void Dispose()
 		{
-			if (!isLocked)
-				return;
-			isLocked = false;
-			Monitor.Exit(sync);
 		}
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for the configurator's main window (MasterOpc_Gui): a plain window; the
-// configurator itself is not rebuilt.
+// Stand-in for the configurator's main window (MasterOpc_Gui): a plain window that holds the
+// server's locker until it is disposed; the configurator itself is not rebuilt.
 using System;
 using System.Windows.Forms;
 using MasterOpc.Engine;
@@ -11,6 +11,8 @@ namespace MasterOpc_Gui
 		public MainForm(IDesignCore designCore, IDisposable serverLocker)
 		{
 			Text = "Конфигуратор";
+			if (serverLocker != null)
+				Disposed += delegate { serverLocker.Dispose(); };
 		}
 	}
 }

@@ -39,6 +39,12 @@ namespace MasterOpc.Processing.Tests
 		/// <summary>How many of the core's own state items StateSaver holds.</summary>
 		static int CoreStateItems() => Host.OnMain(() => StateSaver.Current.Save().Count(item => item.Key == "BrowseTreeGeneration" || item.Key == "Scheme"));
 
+		class Locker : IDisposable
+		{
+			public bool Disposed;
+			public void Dispose() { Disposed = true; }
+		}
+
 		[Fact]
 		public void TheTrayIconFollowsRuntimeAndNewMessagesAndOpensTheWindowAgainAfterItWasClosed()
 		{
@@ -63,9 +69,15 @@ namespace MasterOpc.Processing.Tests
 					var form = Host.OnMain(() => core.GetMainForm());
 					Assert.True(Host.OnMain(() => form.Visible));
 					Host.OnMain(() => form.Close());
-					Host.OnMain(() => core.ShowGui());
+					var held = new Locker();
+					var spare = new Locker();
+					Host.OnMain(() => core.ShowGui(held));
+					Host.OnMain(() => core.ShowGui(spare));
 					Assert.NotSame(form, core.GetMainForm());
 					Assert.True(Host.OnMain(() => core.GetMainForm().Visible));
+					// The new window holds the locker it was handed; the open one lets a second go.
+					Assert.False(held.Disposed);
+					Assert.True(spare.Disposed);
 				}
 				finally
 				{
