@@ -748,6 +748,9 @@ namespace MasterOpc.Processing
 				}
 
 				//Build
+				// anew, so the items of children that are gone no longer resolve
+				mirror.DriverItems.Clear();
+				mirror.DriverAggregates.Clear();
 				this.Build(name, driverElement, children, 
 					mirror.DriverItems, mirror.DriverAggregates);
 
