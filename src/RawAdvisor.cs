@@ -19,8 +19,8 @@ namespace MasterOpc.Processing
 		{
 			if (! ExplicitReading.IsComplete)
 				return;
-			// Sends values from the last delivered time up to now; lastOnData moves to the newest
-			// timestamp sent.
+			// Sends values from the last delivered time up to now; lastOnData moves just past the
+			// newest timestamp sent.
 			if (DateTime.UtcNow - lastOnData > updateInterval)
 			{
 				OpcHdaValues values = cash.FindValues (lastOnData, DateTime.UtcNow);
@@ -29,10 +29,10 @@ namespace MasterOpc.Processing
 					reading.OnRead (values, 0);
 					if ((values.TimeStamps != null)&& (values.TimeStamps.Length > 0))
 					{
-						// Values at exactly lastOnData fall inside the next range too, so the last
-						// one can be sent again.
+						// The range is inclusive, so the next one starts one tick after the last
+						// value sent, which is then not sent again.
 						DateTime last = (DateTime)ArrayHlp.LastElement (values.TimeStamps);
-						lastOnData = last;
+						lastOnData = last.AddTicks(1);
 					}
 				}
 			}

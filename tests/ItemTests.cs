@@ -157,6 +157,20 @@ namespace MasterOpc.Processing.Tests
 		}
 
 		[Fact]
+		public void RawAdvisorSendsEachCachedValueOnce()
+		{
+			var start = DateTime.UtcNow.AddMinutes(-1);
+			var cache = new HistoryDataCache();
+			var reader = new Client("Dev:T1");
+			var advisor = new RawAdvisor(cache, reader, TimeSpan.Zero, start);
+			advisor.ExplicitReading.OnRead(new OpcHdaValues(), 0);
+			cache.SetValues(start, start, new[] { new OpcValue(1.0, OpcQuality.Good, start.AddSeconds(1)) });
+			advisor.OnTick();
+			advisor.OnTick();
+			Assert.Equal(new[] { 0, 1, 0 }, reader.Hda.Select(read => read.Key.Values.Length));
+		}
+
+		[Fact]
 		public void HdaAttributesAnswerOneStampedValueFromTheElementAndModifiedReadsAnswerNone()
 		{
 			Host.InRuntime(Scheme, core =>
