@@ -599,6 +599,13 @@ namespace MasterOpc.Processing
             // in GetTreeSpaceThreadSafe get either the old or the new tree, never a half-built
             // one.
             StorageBrowseTreeSpace newTreeSpace = null;
+            ISchemeElement root;
+            long rootChangeTick;
+            lock (syncObject)
+            {
+                root = TreeSpace_Root;
+                rootChangeTick = TreeSpace_Root_ChangeTick;
+            }
 
             using (SoftTech.Diagnostics.MultiPeriodTimeMeasurer.
                 Default.Measurer("Обновление Opc дерева"))
@@ -606,7 +613,7 @@ namespace MasterOpc.Processing
                 if (IsLightMode)
                 {
                     if (lightBrowseTreeSpace.Synchronize(
-                        TreeSpace_Root,
+                        root,
                         delegate (string name)
                         {
                             return DictionaryHlp.GetValueOrDefault(Processing.deviceMirrors, name);
@@ -621,7 +628,7 @@ namespace MasterOpc.Processing
                 else
                 {
                     newTreeSpace = new StorageBrowseTreeSpace();
-                    newTreeSpace.Synchronize(TreeSpace_Root,
+                    newTreeSpace.Synchronize(root,
                         delegate (string name)
                         {
                             return null;
@@ -634,13 +641,13 @@ namespace MasterOpc.Processing
                 }
             }
 
-            // The snapshot of root and tick is recorded only after the rebuild, so a change
+            // The root and tick taken before the rebuild are recorded only after it, so a change
             // arriving during the rebuild leaves the tick values different and triggers another
             // rebuild later.
             lock (syncObject)
             {
-                TreeSpace_old_Root = TreeSpace_Root;
-                TreeSpace_old_Root_ChangeTick = TreeSpace_Root_ChangeTick;
+                TreeSpace_old_Root = root;
+                TreeSpace_old_Root_ChangeTick = rootChangeTick;
                 TreeSpace_lastUpdate = DateTime.UtcNow;
 
                 // In light mode newTreeSpace is still null here, so _StorageTreeSpace becomes
