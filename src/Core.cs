@@ -41,7 +41,7 @@ namespace MasterOpc.Processing
     /// </summary>
     public class Core : ICore, ICommonCore, IDisposable, ISchemeLibraryManager
     {
-        private static int ppp = 0;
+        private static int animationState = 0;
         private IDisposable externalSynchronizer = null;
         private TrayIconStarter trayStarter = null;
         private List<object> stateSaverItems = new List<object>();
@@ -340,33 +340,34 @@ namespace MasterOpc.Processing
         }
 
         // свои ошибки
-        void StartXmlMessage()
+        void ShowLoadingAnimation()
         {
-            SysTray t = new SysTray(null, null, null);
-            t.CreateIcon("-\\|/");
-            t.StartAnimation(500, 100);
+            SysTray tray = new SysTray(null, null, null);
+            tray.CreateIcon("-\\|/");
+            tray.StartAnimation(500, 100);
             // Pumps messages, then waits up to 300 ms for new input, so the animated icon stays
-            // responsive until the RootDescription getter sets ppp back to 0.
-            while (ppp == 2)
+            // responsive until the RootDescription getter sets animationState back to 0.
+            while (animationState == 2)
             {
                 Application.DoEvents();
                 MsgWaitForMultipleObjects(0, null, false, 300, QS_ALLEVENTS);
             }
-            t.StopAnimation();
-            t.Dispose();
+            tray.StopAnimation();
+            tray.Dispose();
         }
 
         /// <summary>
-        /// Starts the animation thread only if none is running. ppp == 2 marks it running, and the
-        /// thread loops until ppp is reset. The check and the set are not atomic.
+        /// Starts the animation thread only if none is running. animationState == 2 marks it
+        /// running, and the thread loops until animationState is reset. The check and the set are
+        /// not atomic.
         /// </summary>
-        void CreateT(TV Value)
+        void StartAnimationThread(AnimationThreadProc threadProc)
         {
-            if (ppp == 2)
+            if (animationState == 2)
                 return;
 
-            ppp = 2;
-            Thread thread = new Thread(new ThreadStart(Value));
+            animationState = 2;
+            Thread thread = new Thread(new ThreadStart(threadProc));
             // STA is set because the thread creates a tray icon and pumps Windows messages.
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -375,7 +376,7 @@ namespace MasterOpc.Processing
         [DllImport("user32.dll")]
         static extern int MsgWaitForMultipleObjects(int nCount, IntPtr[] pHandles, bool bWaitAll, UInt32 dwMilliseconds, UInt32 dwWakeMask);
         const UInt32 QS_ALLEVENTS = 0x01FF;
-        delegate void TV();
+        delegate void AnimationThreadProc();
 
         private RootDescription _rootDescription = null;
         public RootDescription RootDescription
@@ -384,9 +385,9 @@ namespace MasterOpc.Processing
             {
                 if (_rootDescription == null)
                 {
-                    // The animation is shown while the description is loaded and transformed. ppp
-                    // is reset on both the success and the exception path.
-                    CreateT(new TV(StartXmlMessage));
+                    // The animation is shown while the description is loaded and transformed.
+                    // animationState is reset on both the success and the exception path.
+                    StartAnimationThread(new AnimationThreadProc(ShowLoadingAnimation));
 
                     try
                     {
@@ -440,14 +441,14 @@ namespace MasterOpc.Processing
                     }
                     catch (System.Exception exc)
                     {
-                        ppp = 0;
+                        animationState = 0;
                         TraceHlp.WriteException(exc);
                         throw;
                     }
 
                 }
 
-                ppp = 0;
+                animationState = 0;
                 return _rootDescription;
             }
         }
@@ -834,9 +835,7 @@ namespace MasterOpc.Processing
             {
                 if (_driverFactory == null)
                 {
-                    var driverFactory = CreateDriverFactory();
-
-                    _driverFactory = driverFactory;
+                    _driverFactory = CreateDriverFactory();
 
                     // Services are attached to whatever factory was chosen, including the dummy
                     // one.
@@ -1310,7 +1309,7 @@ namespace MasterOpc.Processing
                     {
                         // An unreadable library file is skipped silently and does not stop the
                         // scan of the other files.
-                        PersistLibraryHeadersRoot p_root = (PersistLibraryHeadersRoot)(object)XmlSerialization.Load(typeof(PersistLibraryHeadersRoot), file);
+                        PersistLibraryHeadersRoot p_root = (PersistLibraryHeadersRoot)XmlSerialization.Load(typeof(PersistLibraryHeadersRoot), file);
                         foreach (PersistLibraryHeader lib in p_root.PersistLibraryHeaders)
                         {
                             libraries.Add(new LibraryHeader(lib));

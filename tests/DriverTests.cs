@@ -47,7 +47,7 @@ namespace MasterOpc.Processing.Tests
 
 	public class DriverTests
 	{
-		static int Spinner => (int)typeof(Core).GetField("ppp", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		static int Spinner => (int)typeof(Core).GetField("animationState", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
 		static string[] Names(ICollection headers) => headers.Cast<ISchemeLibraryHeader>().Select(h => h.Name).ToArray();
 
