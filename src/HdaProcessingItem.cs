@@ -133,7 +133,7 @@ namespace MasterOpc.Processing
 
 		long advises_ChangeTick;
 
-		private void UpdateItemCallback()
+		private void UpdateAdvisesChangeTick()
 		{
 			// Records when the advisor set last changed, as a high resolution timer reading.
 			advises_ChangeTick = DarkGray.Win32.HighPerformanceTimer.Now;
@@ -157,7 +157,7 @@ namespace MasterOpc.Processing
 			Advisors.Add(advisor);
 
 			AddOpcClient();
-			UpdateItemCallback();
+			UpdateAdvisesChangeTick();
 		}
 
 		public object AdviseRaw(DateTime startTime, TimeSpan updateInterval, IHdaReading reading)
@@ -282,14 +282,14 @@ namespace MasterOpc.Processing
 		{
 			get
 			{
-				TimeSpan _subscribePeriod = MinSubscribePeriod;
+				TimeSpan period = MinSubscribePeriod;
 
-				if (_subscribePeriod == TimeSpan.MaxValue)
+				if (period == TimeSpan.MaxValue)
 				{
-					_subscribePeriod = TimeSpan.Zero;
+					period = TimeSpan.Zero;
 				}
 
-				return _subscribePeriod;
+				return period;
 			}
 		}
 
@@ -355,7 +355,7 @@ namespace MasterOpc.Processing
 				processing.ProcessingItems.RemoveItem(element);
 			}
 
-			UpdateItemCallback();
+			UpdateAdvisesChangeTick();
 		}
 
 		public void ReadModified(DateTime startTime, DateTime endTime, int maxValues, IHdaReading reading)
@@ -381,7 +381,7 @@ namespace MasterOpc.Processing
 			}
 
 			Advisors.Remove(advisor);
-			UpdateItemCallback();
+			UpdateAdvisesChangeTick();
 		}
 
 		/// <summary>

@@ -120,7 +120,7 @@ namespace MasterOpc.Processing
 					Array.ConvertAll(deviceMirror.Elements,
 						 delegate(FixedPersistElement elem)	{ return MakeItemFromPersistRecursive(elem, device, context); }
 						);
-				// Children are kept sorted by name with ordinal-culture string.Compare, matching
+				// Children are kept sorted by name with culture-sensitive string.Compare, matching
 				// the order built in SynchronizeItemRecursive.
 				Array.Sort(device.Children, delegate(Item item1, Item item2) { return string.Compare(item1.Name, item2.Name); });
 			}

@@ -91,7 +91,7 @@ namespace MasterOpc.Processing
 		{
 			OpcHdaAttribute attribute = new OpcHdaAttribute();
 			attribute.Client = 0;
-			attribute.Id = (int)attributeId;
+			attribute.Id = attributeId;
 
 			object value = GetAttribute ((DarkGray.Opc.HDA.OpcHdaAttributeId) attributeId);
 			if (value != null)
