@@ -96,24 +96,24 @@ namespace MasterOpc.Processing
 			return info;
 		}
 		
-		public void Remove(object item)
+		public void Remove(object sourceElement)
 		{
-			items.Remove(item);	
+			items.Remove(sourceElement);	
 			_ChangeTick = HighPerformanceTimer.Now;
 		}
 		
 		/// <summary>
 		/// Returns null when the element is unknown.
 		/// </summary>
-		public IDriverElementInfo Find(object item)
+		public IDriverElementInfo Find(object sourceElement)
 		{
-			return (IDriverElementInfo)items[item];
+			return (IDriverElementInfo)items[sourceElement];
 		}
 
 		/// <summary>
-		/// Despite the name this never returns null; unknown elements get a NullDriverItem.
+		/// Never returns null; unknown elements get a NullDriverItem.
 		/// </summary>
-		public IDriverItemAdapter FindAdapterOrNull(ISchemeElement element)
+		public IDriverItemAdapter FindAdapter(ISchemeElement element)
 		{
 			IDriverElementInfo info = Find(element);
 

@@ -87,12 +87,12 @@ namespace MasterOpc.Processing
 		/// </summary>
 		public void Read(DateTime startTime, DateTime endTime, IHistorianReadAnswer reading)
 		{
-			reading.OnRead(unchecked((int)0x80004001));// E_NOTIMPL
+			reading.OnRead(ResultHlp.E_NOTIMPL);
 		}
 
 		public IHistoricAdvising Advise(DateTime startTime, IHistoricAdviseAnswer reading)
 		{
-			reading.OnRead(unchecked((int)0x80004001));// E_NOTIMPL
+			reading.OnRead(ResultHlp.E_NOTIMPL);
 			return null;
 		}
 
@@ -139,7 +139,7 @@ namespace MasterOpc.Processing
 
 		private IRuntimeProperty key
 		{
-			get { return (IRuntimeProperty)property; }
+			get { return property; }
 		}
 
 		/// <summary>

@@ -49,7 +49,7 @@ namespace MasterOpc.Processing
 					{
 						// This never returns null: an unknown element gets a NullDriverItem that
 						// answers every call with an error code.
-						_driverItem = DriverItems.FindAdapterOrNull(element);
+						_driverItem = DriverItems.FindAdapter(element);
 					}
 				}
 

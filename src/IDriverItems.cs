@@ -18,7 +18,7 @@ namespace MasterOpc.Processing
 		/// In DriverItems2 this returns a NullDriverItem, never null, when the element is not
 		/// found.
 		/// </summary>
-		IDriverItemAdapter FindAdapterOrNull(MasterOpc.Configurator.ISchemeElement element);
+		IDriverItemAdapter FindAdapter(MasterOpc.Configurator.ISchemeElement element);
 		AlvaVio.MasterOpc.Common.IDriver Driver{get;}
 	}
 }

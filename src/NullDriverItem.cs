@@ -1,6 +1,7 @@
 using System;
 using AlvaVio.MasterOpc.Common;
 using Alvavio.Opc;
+using AlvaVio.OPC;
 
 namespace MasterOpc.Processing
 {
@@ -14,28 +15,28 @@ namespace MasterOpc.Processing
 
 		public void Read(DateTime startTime, DateTime endTime, IHistorianReadAnswer reading)
 		{
-			reading.OnRead(unchecked((int)0x80004004));
+			reading.OnRead(ResultHlp.E_ABORT);
 		}
 
 		public void ReadProcessed(DateTime startTime, DateTime endTime, TimeSpan resampleInterval, Aggregate aggregate, IHistorianReadAnswer reading)
 		{
-			reading.OnRead(unchecked((int)0x80004004));
+			reading.OnRead(ResultHlp.E_ABORT);
 		}
 
 		public IHistoricAdvising Advise(DateTime startTime, IHistoricAdviseAnswer reading)
 		{
-			reading.OnRead(unchecked((int)0x80004004));
+			reading.OnRead(ResultHlp.E_ABORT);
 			return null;
 		}
 
 		public void Read(IReadAnswer reading)
 		{
-			reading.OnRead(unchecked((int)0x80004004));
+			reading.OnRead(ResultHlp.E_ABORT);
 		}
 
 		public void Write(object value, IWriteAnswer writing)
 		{
-			writing.OnWrite(unchecked((int)0x80004004));
+			writing.OnWrite(ResultHlp.E_ABORT);
 		}
 
         public void OnChange()

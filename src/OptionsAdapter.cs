@@ -15,9 +15,6 @@ namespace MasterOpc.Processing
 		}
 
 		private IPropertyCollection _properties;
-		/// <summary>
-		/// ok
-		/// </summary>
 		public IPropertyCollection Properties
 		{
 			get 
@@ -54,7 +51,7 @@ namespace MasterOpc.Processing
 
 		#endregion
 
-		#region IOptions Members
+		#region IElementContext Members
 		public string ConfigurationName
 		{
 			get { return element.TreeElement.NameInTree; }

@@ -41,8 +41,8 @@ namespace MasterOpc.Processing
 
 		public void Cancel()
 		{
-			// Cancel reports the HRESULT 0x80004004 with no values, then detaches.
-			hdaReading.OnRead(null, unchecked((int)0x80004004));
+			// Cancel reports E_ABORT with no values, then detaches.
+			hdaReading.OnRead(null, ResultHlp.E_ABORT);
 			Dispose();
 		}
 
@@ -96,7 +96,7 @@ namespace MasterOpc.Processing
 
 		public void Cancel()
 		{
-			hdaReading.OnRead(null, unchecked((int)0x80004004));
+			hdaReading.OnRead(null, ResultHlp.E_ABORT);
 			Dispose();
 		}
 

@@ -63,12 +63,12 @@ namespace MasterOpc.Processing.ThreadAdapter
 				
 			if(serviceType == typeof(IDriverElement))
 			{
-				// Any other service type returns null.
 				IDriverElement proxy = new ThreadDriverElement(context, (IDriverElement)ServiceHlp.GetService(driver, typeof(IDriverElement)));
 				services[serviceType] = proxy;
 				return proxy;
 			}
 			
+			// Any other service type returns null.
 			return null;
 		}
 

@@ -12,8 +12,7 @@ namespace MasterOpc.Processing.ThreadAdapter
 
         public static ThreadDriverElementCollection From (IDriverElementCollection collection)
         {
-            ThreadDriverElementCollection col = new ThreadDriverElementCollection();
-            return col;
+            return new ThreadDriverElementCollection();
         }
     }
 }
