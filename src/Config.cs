@@ -162,10 +162,8 @@ namespace MasterOpc.Processing {
 		///<summary>Загружает конфигурацию: сначала из файла рядом с exe-шником, потом из папки конфигурации, потом из старого файла, иначе создаёт новую</summary>
 		protected static Config Load()
 		{
-			Config cfg=null;
-
 			// Пытается загрузить конфигурацию из файла рядом с exe-шником
-			cfg = LoadFromExe();
+			Config cfg = LoadFromExe();
 
 			// A file next to the exe takes priority over the ServerConfig folder.
 			if(cfg != null) 
@@ -231,11 +229,9 @@ namespace MasterOpc.Processing {
 		///<summary>Извлекает тип драйвера из настроек драйвера</summary>
 		private Type GetDriverFactoryType()
 		{
-			Type type;
-			
-			type = GetNetType();			
-				if(type != null) 
-					return type;
+			Type type = GetNetType();
+			if(type != null) 
+				return type;
 			
 			// Thrown when no driver type name is configured.
 			throw new Exception("Не загружен тип драйвера из config");

@@ -116,7 +116,7 @@ namespace MasterOpc.Processing
 				{
 					// An empty journal returns the zero DateTime rather than throwing.
 					if(_messages.Count == 0)
-						return new DateTime(0L);
+						return DateTime.MinValue;
 
 					return ((LoggerMessage)ArrayHlp.LastElement(_messages)).Time;
 				}
@@ -132,7 +132,7 @@ namespace MasterOpc.Processing
 				lock(this)
 				{
 					if(_frames.Count == 0)
-						return new DateTime(0L);
+						return DateTime.MinValue;
 
 					// The last frame is cast to LoggerMessage, so this only works if LoggerFrame
 					// derives from or converts to LoggerMessage.
