@@ -30,9 +30,7 @@ namespace MasterOpc.Processing
 		/// </summary>
 		protected IDriverFactory GetFirstDriverFactory(IDriverFactory sourceDriverFactory)
 		{
-			IDriverFactory result = sourceDriverFactory;
-			
-			IDriverFactory currentFactory = result;
+			IDriverFactory currentFactory = sourceDriverFactory;
 			try
 			{
 				foreach (TypeSequence.PersistType type in PersistTypes)
@@ -45,8 +43,7 @@ namespace MasterOpc.Processing
 						System.Diagnostics.Trace.WriteLine(String.Format("Не загрузился тип '{0}' из '{1}'", type.ClassNameForXml, type.AssemblyNameForXml));
 					else
 					{
-						object obj = Activator.CreateInstance(loadedType, new object[]{currentFactory});
-						currentFactory = (IDriverFactory)obj;
+						currentFactory = (IDriverFactory)Activator.CreateInstance(loadedType, new object[]{currentFactory});
 					}
 				}
 				return currentFactory;
@@ -55,17 +52,17 @@ namespace MasterOpc.Processing
 			{
 				TraceHlp.WriteException(exc);
 			}
-			return result;
+			return sourceDriverFactory;
 		}
 
-		private TypeSequence _ts;
+		private TypeSequence _typeSequence;
 		protected TypeSequence TypeSequence
 		{
 			get
 			{
-				if (_ts == null)
-					_ts = MasterOpc.Processing.TypeSequence.Load(FileName);
-				return _ts;
+				if (_typeSequence == null)
+					_typeSequence = MasterOpc.Processing.TypeSequence.Load(FileName);
+				return _typeSequence;
 			}
 		}
 

@@ -8,7 +8,7 @@ namespace MasterOpc.Processing
 		{
 			this.core = core;
 		}
-		private DriverSettings _driverseiings;
+		private DriverSettings _driverSettings;
 		private Core core;
 
 		public string DriverDisplayName
@@ -38,8 +38,7 @@ namespace MasterOpc.Processing
 		{
 			get
 			{
-				string code = DriverSettings.isLightMode;
-				return code;
+				return DriverSettings.isLightMode;
 			}
 		}
 

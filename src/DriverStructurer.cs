@@ -121,9 +121,9 @@ namespace MasterOpc.Processing
 			// Result.Rights holds the driver items with no matching source element. Sorted deepest
 			// first, children are stopped before their parents; items for properties rank as
 			// deepest.
-			ArrayList lefts = new ArrayList((object[])result.Rights);
-			lefts.Sort(new ComparerByLevel());
-			foreach (IDriverElementInfo item in lefts)
+			ArrayList staleItems = new ArrayList((object[])result.Rights);
+			staleItems.Sort(new ComparerByLevel());
+			foreach (IDriverElementInfo item in staleItems)
 			{
 				try
 				{
@@ -140,7 +140,7 @@ namespace MasterOpc.Processing
 			// Removal runs as a second pass, so every item is already stopped before any is
 			// detached. A failed RemoveChild is only traced, and the item still leaves both
 			// tables.
-			foreach (IDriverElementInfo info in lefts)
+			foreach (IDriverElementInfo info in staleItems)
 			{
 				IDriverElement parent = info.ParentDriverElement;
 				try
@@ -159,11 +159,11 @@ namespace MasterOpc.Processing
 
 			#region Схема <-- Драйверские элементы
 			ArrayList startables = new ArrayList();
-			ArrayList arr = new ArrayList((object[])result.Lefts);
+			ArrayList sourcesToAdd = new ArrayList((object[])result.Lefts);
 			// Sorted by level so that a parent's driver element already exists when its children
 			// are added, since Add looks the parent up in driverItems.
-			arr.Sort(new SourceElementComparerByLevel());
-			foreach (SourceElementInfo info in arr)
+			sourcesToAdd.Sort(new SourceElementComparerByLevel());
+			foreach (SourceElementInfo info in sourcesToAdd)
 			{
 				// По идее, драйверный элемент должен быть создан предком элемента,
 				// для которого мы его ищем... Предка, к счастью, искать не надо... 
@@ -184,8 +184,8 @@ namespace MasterOpc.Processing
 					TraceHlp.WriteException(exc);
 				}
 
-				// A failed add skips only this element; the nearest startable ancestor is marked
-				// not started, and the other elements in the list are still added.
+				// A failed add skips only this element; the nearest startable element, itself or an
+				// ancestor, is marked not started, and the other elements in the list are still added.
 				if (driverInfo == null)
 				{
 					ISchemeElement stop = FindParentStopableElement(info.SchemeElement, info.Parent);
@@ -219,11 +219,11 @@ namespace MasterOpc.Processing
 				catch (Exception exc)
 				{
 					TraceHlp.WriteException(exc);
-					ISchemeElement ise = item.SourceElement as ISchemeElement;
-					if (ise != null && ise.Data.IsStarted)
+					ISchemeElement schemeElement = item.SourceElement as ISchemeElement;
+					if (schemeElement != null && schemeElement.Data.IsStarted)
 					{
-						ise.Data.IsStarted = false;
-						logger.AddMessage(String.Format("Ошибка. Элемент '{0}' прекращаем переводить в режим исполнения", ise.GetFullName()));
+						schemeElement.Data.IsStarted = false;
+						logger.AddMessage(String.Format("Ошибка. Элемент '{0}' прекращаем переводить в режим исполнения", schemeElement.GetFullName()));
 					}
 				}			
 			}
@@ -306,9 +306,7 @@ namespace MasterOpc.Processing
             IRuntimeElement runtimeElement = ServiceHlp.FindService(elem, typeof(IRuntimeElement)) as IRuntimeElement;
             IHistoricRuntimeElement historicRuntime = ServiceHlp.FindService(elem, typeof(IHistoricRuntimeElement)) as IHistoricRuntimeElement;
             IDriverItemAdapter driverItemAdapter = new DriverItemAdapter(runtimeElement, historicRuntime);
-			IDriverElementInfo result = driverItems.Add(source.SourceElement, elem, parent, driverItemAdapter);
-
-			return result;
+			return driverItems.Add(source.SourceElement, elem, parent, driverItemAdapter);
 		}
 
 		public class SourceElementComparerByLevel : IComparer
@@ -491,12 +489,12 @@ namespace MasterOpc.Processing
 	{
 		public static string GetMessage(UserException exc)
 		{
-			ArrayList arr = new ArrayList();
+			ArrayList messages = new ArrayList();
 			// Collects messages down the chain only while inner exceptions are UserException, for
 			// example "A -> B".
 			for (UserException curExc = exc; curExc != null; curExc = curExc.InnerException as UserException)
-				arr.Add(curExc.Message);
-			return String.Join(" -> ", (string[])arr.ToArray(typeof(string)));
+				messages.Add(curExc.Message);
+			return String.Join(" -> ", (string[])messages.ToArray(typeof(string)));
 		}
 	}
 }

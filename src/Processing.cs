@@ -158,8 +158,7 @@ namespace MasterOpc.Processing
 		public IHdaProcessingItem RegisterItem(IHdaClientItem client)
 		{
 			string fullname = client.Id;
-			bool islight = this.Core.IsLightMode;
-			if (islight) 
+			if (this.Core.IsLightMode) 
 				return this.GetLightProcessingItem(fullname);
 
 			 
@@ -204,8 +203,7 @@ namespace MasterOpc.Processing
 
 		public IHdaRegisteredAggregates RegisterAggregates(IHdaClientItem client)
 		{
-			bool islight = this.Core.IsLightMode;
-			if (islight) 
+			if (this.Core.IsLightMode) 
 			{
 				string fullname = client.Id;
 				string[] parts = SchemeElementHlp.SplitFullName(fullname);
@@ -782,7 +780,7 @@ namespace MasterOpc.Processing
 			Dictionary<string,LightProcessingItem> items,
 			Dictionary<string,RegisteredAggregates> aggregates)
 		{
-			Dictionary<int, IHdaProcessingItem> ag = new Dictionary<int,IHdaProcessingItem>();
+			Dictionary<int, IHdaProcessingItem> aggregateItems = new Dictionary<int,IHdaProcessingItem>();
 
 			foreach (FixedPersistElement el in elements)
 			{
@@ -792,35 +790,34 @@ namespace MasterOpc.Processing
 
 				int aggregateId = this.FindAggregateId(el);
 
-				bool isItem = IsItem(el);
-				if (isItem)
+				if (IsItem(el))
 				{
 					items[name] = driverItem;
 				}
 
 				if (aggregateId != -1)
 				{
-					ag[aggregateId] = driverItem;
+					aggregateItems[aggregateId] = driverItem;
 				}
 
 				Build(name, driverItem.DriverElement, el.Elements, items, aggregates);
 
-				foreach (PersistPropertyDescription teg in el.PersistProperties)
+				foreach (PersistPropertyDescription property in el.PersistProperties)
 				{
-					if (string.Compare(teg.IsRuntime, "true", true) == 0)
+					if (string.Compare(property.IsRuntime, "true", true) == 0)
 					{
-						IElementOptions optionsProp = new LightElementOptions(teg.Name);
+						IElementOptions optionsProp = new LightElementOptions(property.Name);
 						// Runtime properties become items named parent.full.name plus the property
 						// name, and they have no measuring unit.
 						LightProcessingItem driverItemProp = LightProcessingItem.MakeItem(driverItem.DriverElement, optionsProp, "");
-						string nameProp = SchemeElementHlp.CombineFullName(name, teg.Name);
+						string nameProp = SchemeElementHlp.CombineFullName(name, property.Name);
 						items[nameProp] = driverItemProp;
 					}
 				}
 			}
 
-			if (ag.Count > 0)
-				aggregates[parentName] = new RegisteredAggregates(ag);
+			if (aggregateItems.Count > 0)
+				aggregates[parentName] = new RegisteredAggregates(aggregateItems);
 		}
 
 		private int FindAggregateId(FixedPersistElement element)
@@ -831,8 +828,7 @@ namespace MasterOpc.Processing
 				{
 					// int.Parse throws on a non-numeric AggregateId. CheckAndRebuildMirror catches
 					// this and abandons the whole mirror rebuild.
-					int id = int.Parse(t.DefaultValue);
-					return id;
+					return int.Parse(t.DefaultValue);
 				}
 			}
 			// -1 means the element has no aggregate, so -1 cannot be used as a real aggregate id.
@@ -872,13 +868,13 @@ namespace MasterOpc.Processing
 		{
 			// SingleEntrant skips reentrant calls, for example when a timer tick fires while a
 			// start or stop is already synchronising.
-			using (SingleEntrant see = new SingleEntrant(structureSynchronize_Entrant))
+			using (SingleEntrant entrant = new SingleEntrant(structureSynchronize_Entrant))
 			{
-				if (!see.IsRunning)
+				if (!entrant.IsRunning)
 					return;
 				var elements = DriverStructurer.GetAllElementInfos(this.Root, true); 
-				// RuntimeDriver may be null here during StopDriver. The structurer is given the
-				// current state, with elements already marked as not started.
+				// During StopDriver the structurer is given the current state, with elements already
+				// marked as not started.
 				DriverStructurer.SynchronizeElements(elements, ((IDriverElement)ServiceHlp.GetService(this.RuntimeDriver, typeof(IDriverElement))), this.ProcessingItems, this.DriverItems2, this.Logger);
 			}
 		}
